@@ -1,0 +1,6 @@
+namespace DaltaZo;
+
+[System.Text.Json.Serialization.JsonSerializable(typeof(LicenseStored))]
+internal partial class LicenseJson : System.Text.Json.Serialization.JsonSerializerContext
+{
+}

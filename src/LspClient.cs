@@ -1,0 +1,7 @@
+namespace DaltaZo;
+
+/// <summary>LSP診断の抽出結果(0起点の行・文字)。</summary>
+public sealed record LspDiagnostic(int Line, int Character, int EndLine, int EndCharacter, int Severity, string Message);
+
+/// <summary>LSPクエリ結果の位置1件。</summary>
+public sealed record LspLocation(string Path, int Line, int Character);
