@@ -12,6 +12,9 @@ public sealed partial class SciEditor : Control
     /// </summary>
     private nint _ptr;
 
+    /// <summary>Scintilla's direct function (SCI_GETDIRECTFUNCTION); null until the handle exists.</summary>
+    private unsafe delegate* unmanaged[Stdcall]<nint, int, nint, nint, nint> _fn;
+
     private static nint _lexilla;
 
     public static string ScintillaVersion { get; private set; } = "";
@@ -68,6 +71,68 @@ public sealed partial class SciEditor : Control
                 return Send(msg, w, (nint)p);
         }
         finally { if (rented != null) System.Buffers.ArrayPool<byte>.Shared.Return(rented); }
+    }
+
+    protected override unsafe void OnHandleCreated(EventArgs e)
+    {
+        // Messages then go straight to Scintilla instead of through the window procedure.
+        _fn = (delegate* unmanaged[Stdcall]<nint, int, nint, nint, nint>)SendMessage(Handle, 2184, 0, 0); // SCI_GETDIRECTFUNCTION
+        _ptr = SendMessage(Handle, 2185, 0, 0); // SCI_GETDIRECTPOINTER
+        base.OnHandleCreated(e);
+    }
+
+    protected override unsafe void OnHandleDestroyed(EventArgs e)
+    {
+        _fn = null;
+        _ptr = 0;
+        base.OnHandleDestroyed(e);
+    }
+
+    /// <summary>Sends a message through the direct function. Creates the window first when needed.</summary>
+    public unsafe nint Send(int msg, nint wParam = 0, nint lParam = 0)
+    {
+        if (_fn == null)
+        {
+            var h = Handle; // OnHandleCreated sets _fn
+            if (_fn == null) return SendMessage(h, msg, wParam, lParam);
+        }
+        return _fn(_ptr, msg, wParam, lParam);
+    }
+
+    /// <summary>Two strings as UTF-8, NUL-terminated, in wParam and lParam.</summary>
+    public unsafe nint SendStr2(int msg, string w, string l)
+    {
+        byte[] wb = Utf8Z(w), lb = Utf8Z(l);
+        fixed (byte* pw = wb, pl = lb) return Send(msg, (nint)pw, (nint)pl);
+    }
+
+    private static byte[] Utf8Z(string s)
+    {
+        var b = new byte[Encoding.UTF8.GetByteCount(s) + 1];
+        Encoding.UTF8.GetBytes(s, 0, s.Length, b, 0);
+        return b;
+    }
+
+    private static bool _lexillaTried;
+    private static nint _createLexer;
+
+    /// <summary>Sets the Lexilla lexer by name (SCI_SETILEXER); null or an unknown name gives plain text.</summary>
+    public unsafe void SetLexer(string? name)
+    {
+        if (!_lexillaTried)
+        {
+            // Lexilla is loaded once, from the exe's folder. Without it every document stays plain.
+            _lexillaTried = true;
+            _lexilla = NativeLoader.LoadLibrary(Path.Combine(AppContext.BaseDirectory, "Lexilla.dll"));
+            if (_lexilla != 0) _createLexer = NativeLoader.GetProcAddress(_lexilla, "CreateLexer");
+        }
+        nint lexer = 0;
+        if (name != null && _createLexer != 0)
+        {
+            var create = (delegate* unmanaged[Stdcall]<byte*, nint>)_createLexer;
+            fixed (byte* p = Utf8Z(name)) lexer = create(p);
+        }
+        Send(4033, 0, lexer); // SCI_SETILEXER
     }
 
     // ---------------- 通知 ----------------
@@ -131,9 +196,9 @@ public sealed partial class SciEditor : Control
             if ((nint)_fn != 0 && Length > 65536)
             {
                 // wParam is the buffer size. A zero-size buffer must not be written to.
-                if (m.Msg == 0x0D && m.WParam != nint.Zero)
+                if (m.Msg == 0x0D && m.WParam != IntPtr.Zero)
                     Marshal.WriteInt16(m.LParam, 0);
-                m.Result = nint.Zero;
+                m.Result = IntPtr.Zero;
                 return;
             }
         }
@@ -383,4 +448,25 @@ public sealed partial class SciLoader
     /// The span is pinned only while the call runs, so the loader must copy the data it is given.
     /// </summary>
     public unsafe int AddData(ReadOnlySpan<byte> data) { fixed (byte* p = data) return AddData(p, (nint)data.Length); }
+
+    /// <summary>ILoader::AddData (slot 1). Returns 0 (SC_STATUS_OK) on success.</summary>
+    private unsafe int AddData(byte* data, nint length)
+        => ((delegate* unmanaged[Stdcall]<nint, byte*, nint, int>)VTable[1])(_p, data, length);
+
+    /// <summary>ILoader::ConvertToDocument (slot 2). The loader is gone afterwards; the document has one reference.</summary>
+    public unsafe nint ConvertToDocument()
+    {
+        var doc = ((delegate* unmanaged[Stdcall]<nint, nint>)VTable[2])(_p);
+        _p = 0;
+        return doc;
+    }
+
+    /// <summary>ILoader::Release (slot 0): drops the loader without making a document.</summary>
+    public unsafe int Release()
+    {
+        if (_p == 0) return 0;
+        int r = ((delegate* unmanaged[Stdcall]<nint, int>)VTable[0])(_p);
+        _p = 0;
+        return r;
+    }
 }

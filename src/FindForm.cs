@@ -194,17 +194,17 @@ public sealed class FindForm : Form
             _insel.Checked = false;
             return;
         }
-        ed.Send(NativeMethods.SCI_INDICSETSTYLE, ScopeIndicator, IndicStraightBox);
-        ed.Send(NativeMethods.SCI_INDICSETFORE, ScopeIndicator, SciEditor.Bgr(Color.FromArgb(61, 139, 255)));
-        ed.Send(NativeMethods.SCI_INDICSETALPHA, ScopeIndicator, 28);
+        ed.Send(Sci.SCI_INDICSETSTYLE, ScopeIndicator, IndicStraightBox);
+        ed.Send(Sci.SCI_INDICSETFORE, ScopeIndicator, SciEditor.Bgr(Color.FromArgb(61, 139, 255)));
+        ed.Send(Sci.SCI_INDICSETALPHA, ScopeIndicator, 28);
         ed.Send(SciIndicSetOutlineAlpha, ScopeIndicator, 0);
-        ed.Send(NativeMethods.SCI_INDICSETUNDER, ScopeIndicator, 1);
+        ed.Send(Sci.SCI_INDICSETUNDER, ScopeIndicator, 1);
         // Fill and clear act on the current indicator, so it must be set to ScopeIndicator before
         // filling; ClearScope sets it again for the same reason.
-        ed.Send(NativeMethods.SCI_SETINDICATORCURRENT, ScopeIndicator, 0);
+        ed.Send(Sci.SCI_SETINDICATORCURRENT, ScopeIndicator, 0);
         // The range is stored as an indicator in the editor, so it follows inserts and deletes
         // made by replacing inside it; Scope() reads it back instead of keeping fixed offsets.
-        ed.Send(NativeMethods.SCI_INDICATORFILLRANGE, s, en - s);
+        ed.Send(Sci.SCI_INDICATORFILLRANGE, s, en - s);
         _scopeEditor = ed;
         // Collapses the caret to the start of the range.
         ed.Select(s, s);                     // collapse so that Find starts at the top of the range
@@ -217,10 +217,10 @@ public sealed class FindForm : Form
         // control is skipped.
         if (ed != null && !ed.IsDisposed)
         {
-            ed.Send(NativeMethods.SCI_SETINDICATORCURRENT, ScopeIndicator, 0);
+            ed.Send(Sci.SCI_SETINDICATORCURRENT, ScopeIndicator, 0);
             // Clears the whole document, not just the captured range, since the range may have
             // moved or grown through edits.
-            ed.Send(NativeMethods.SCI_INDICATORCLEARRANGE, 0, ed.Length);
+            ed.Send(Sci.SCI_INDICATORCLEARRANGE, 0, ed.Length);
         }
         _scopeEditor = null;
     }
@@ -238,8 +238,8 @@ public sealed class FindForm : Form
         // stops to avoid spinning.
         for (int i = 0; i < ed.Length;)
         {
-            int end = (int)ed.Send(NativeMethods.SCI_INDICATOREND, ScopeIndicator, i);
-            if (ed.Send(NativeMethods.SCI_INDICATORVALUEAT, ScopeIndicator, i) != 0) return (i, end);
+            int end = (int)ed.Send(Sci.SCI_INDICATOREND, ScopeIndicator, i);
+            if (ed.Send(Sci.SCI_INDICATORVALUEAT, ScopeIndicator, i) != 0) return (i, end);
             if (end <= i) break;
             i = end;
         }

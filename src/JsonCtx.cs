@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace DaltaZo;
 
+[JsonSourceGenerationOptions(WriteIndented = true)]
 [JsonSerializable(typeof(Settings))]
 [JsonSerializable(typeof(Session))]
 [JsonSerializable(typeof(BackupMeta))]

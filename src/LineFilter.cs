@@ -44,7 +44,7 @@ public static class LineFilter
             if (hide && runStart < 0) runStart = ln;
             if ((!hide || ln == total) && runStart >= 0)
             {
-                ed.Send(SciCommands.SCI_HIDELINES, runStart, ln - 1);
+                ed.Send(Sci.SCI_HIDELINES, runStart, ln - 1);
                 runStart = -1;
             }
         }
@@ -53,6 +53,6 @@ public static class LineFilter
 
     public static void Clear(SciEditor ed)
     {
-        if (ed.LineCount > 0) ed.Send(SciCommands.SCI_SHOWLINES, 0, ed.LineCount - 1);
+        if (ed.LineCount > 0) ed.Send(Sci.SCI_SHOWLINES, 0, ed.LineCount - 1);
     }
 }

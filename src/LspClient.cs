@@ -5,3 +5,8 @@ public sealed record LspDiagnostic(int Line, int Character, int EndLine, int End
 
 /// <summary>LSPクエリ結果の位置1件。</summary>
 public sealed record LspLocation(string Path, int Line, int Character);
+
+/// <summary>Speaks the Language Server Protocol with one server process (issue [H]).</summary>
+public sealed class LspClient
+{
+}

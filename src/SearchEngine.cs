@@ -338,7 +338,7 @@ public static class SearchEngine
         try { re = Build(o); } catch (ArgumentException ex) { message = "正規表現の誤り: " + ex.Message; return 0; }
 
         int count = 0;
-        if (mark) ed.Send(SelberiaIxvetoSci.SCI_SETINDICATORCURRENT, FindMarkIndicator, 0);
+        if (mark) ed.Send(Sci.SCI_SETINDICATORCURRENT, FindMarkIndicator, 0);
         foreach (var (start, end) in Chunks(ed, 0, ed.Length))
         {
             string text = ed.Range(start, end);
@@ -353,7 +353,7 @@ public static class SearchEngine
                 // covers only the gap. This keeps marking linear in chunk size.
                 byteAcc += Encoding.UTF8.GetByteCount(text.AsSpan(charAt, mt.Index - charAt));
                 charAt = mt.Index;
-                ed.Send(SelberiaIxvetoSci.SCI_INDICATORFILLRANGE, start + byteAcc, Encoding.UTF8.GetByteCount(text.AsSpan(mt.Index, mt.Length)));
+                ed.Send(Sci.SCI_INDICATORFILLRANGE, start + byteAcc, Encoding.UTF8.GetByteCount(text.AsSpan(mt.Index, mt.Length)));
             }
         }
         message = count == 0 ? "見つかりません: " + o.Pattern : $"{count:N0} 件見つかりました";
@@ -362,7 +362,7 @@ public static class SearchEngine
 
     public static void ClearMarks(SciEditor ed)
     {
-        ed.Send(SelberiaIxvetoSci.SCI_SETINDICATORCURRENT, FindMarkIndicator, 0);
-        ed.Send(SelberiaIxvetoSci.SCI_INDICATORCLEARRANGE, 0, ed.Length);
+        ed.Send(Sci.SCI_SETINDICATORCURRENT, FindMarkIndicator, 0);
+        ed.Send(Sci.SCI_INDICATORCLEARRANGE, 0, ed.Length);
     }
 }

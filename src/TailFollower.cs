@@ -67,7 +67,7 @@ public sealed class TailFollower : IDisposable
         var ed = _doc.Editor;
         bool atEnd = ed.LineOf(ed.Caret) >= ed.LineCount - 2;
         ed.ReadOnly = false;
-        fixed (byte* p = utf8) ed.Send(SciCommands.SCI_APPENDTEXT, utf8.Length, (nint)p);
+        fixed (byte* p = utf8) ed.Send(Sci.SCI_APPENDTEXT, utf8.Length, (nint)p);
         ed.ReadOnly = true;
         // The append cannot be undone and does not mark the document modified.
         ed.EmptyUndoBuffer();
@@ -78,7 +78,7 @@ public sealed class TailFollower : IDisposable
             if (v == ed ? atEnd : v.LineOf(v.Caret) >= v.LineCount - 2 - CountLines(utf8))
             {
                 v.GotoPos(v.Length);
-                v.Send(SciCommands.SCI_SCROLLCARET, 0, 0);
+                v.Send(Sci.SCI_SCROLLCARET, 0, 0);
             }
         Appended?.Invoke(_doc, utf8.Length);
     }
