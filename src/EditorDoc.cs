@@ -30,11 +30,39 @@ public sealed class EditorDoc : IDisposable
         ActiveEditor = Editor;
     }
 
-    /// <summary>Tracks focus, so ActiveEditor is the view last used.</summary>
+    /// <summary>Tracks focus, so ActiveEditor is the view last used; takes dropped files.</summary>
     private void AddView(SciEditor ed)
     {
         _views.Add(ed);
         ed.GotFocus += (_, _) => ActiveEditor = ed;
+        DropFiles.Attach(ed);
+    }
+
+    public bool IsSplit => _views.Count > 1;
+
+    /// <summary>
+    /// Adds a second view of the same document below the first, or removes it. The view shares the
+    /// document pointer itself (not SetDocument, which would clear the undo history and save point).
+    /// </summary>
+    public void ToggleSplit()
+    {
+        if (IsSplit)
+        {
+            var v = _views[1];
+            _views.RemoveAt(1);
+            if (ActiveEditor == v) ActiveEditor = Editor;
+            foreach (var c in View.Controls.OfType<Control>().Where(c => c != Editor).ToList()) c.Dispose();
+            Editor.Focus();
+            return;
+        }
+        var ed = new SciEditor { Dock = DockStyle.Bottom, Height = View.Height / 2 };
+        // Docking goes from the last added: the new view at the bottom, the splitter above it.
+        View.Controls.Add(new Splitter { Dock = DockStyle.Bottom });
+        View.Controls.Add(ed);
+        ed.Send(2358, 0, Editor.DocPointer); // SCI_SETDOCPOINTER
+        AddView(ed);
+        ViewCreated?.Invoke(this, ed);
+        ed.Focus();
     }
 
     public SciEditor Editor { get; }

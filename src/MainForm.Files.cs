@@ -316,6 +316,7 @@ public sealed partial class MainForm
 
     private void ShutdownPhase3()
     {
+        foreach (var t in new[] { _statusTimer, _highlightTimer, _outlineTimer, _autoSaveTimer, _lspTimer, _backupTimer }) t.Stop();
         _grepCts?.Cancel();
         foreach (var t in _tails.Values) t.Dispose();
         _tails.Clear();

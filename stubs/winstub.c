@@ -48,7 +48,7 @@ int GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
     return 1;
 }
 
-/* hDrop: the count, then the paths as UTF-16, each NUL-terminated. */
+/* hDrop (made by WinStubDropCreate, for a stand-in drop source): the count, then the paths as UTF-16, each NUL-terminated. */
 typedef struct { uint32_t count, nchars; uint16_t chars[]; } Drop;
 
 /* Makes an hDrop from `n` UTF-16 units holding NUL-separated paths (trailing NUL optional). */
@@ -90,41 +90,28 @@ static void *CreateLexer(const char *name) { (void)name; return &g_lexer; }
 #define SCI_HANDLE ((intptr_t)0x5C1)
 #define LEX_HANDLE ((intptr_t)0x1E8)
 
-typedef void *(*m_domain_get)(void);
-typedef void *(*m_assembly_open)(void *, const char *);
-typedef void *(*m_get_image)(void *);
-typedef void *(*m_class_from_name)(void *, const char *, const char *);
-typedef void *(*m_method_from_name)(void *, const char *, int);
-typedef void *(*m_runtime_invoke)(void *, void *, void **, void **);
+typedef void *(*fn)();
+#define MONO(name) ((fn)dlsym(RTLD_DEFAULT, "mono_" name))
 
-/* Loads Scintilla.dll from this library's folder into the running Mono and calls
-   ScintillaStandIn.Host.Start(), which registers the SendMessage callback. */
+/* Loads Scintilla.dll from this library's folder into the running Mono (embedding API) and
+   calls ScintillaStandIn.Host.Start(), which registers the SendMessage callback. */
 static int start_scintilla(void)
 {
     Dl_info info;
-    if (!dladdr((void *)start_scintilla, &info) || !info.dli_fname) return 0;
     char path[4096];
-    strncpy(path, info.dli_fname, sizeof path - 20);
-    path[sizeof path - 20] = 0;
+    if (!dladdr((void *)start_scintilla, &info) || !info.dli_fname || strlen(info.dli_fname) > 4000) return 0;
+    strcpy(path, info.dli_fname);
     char *slash = strrchr(path, '/');
     strcpy(slash ? slash + 1 : path, "Scintilla.dll");
-
-    m_domain_get domain_get = (m_domain_get)dlsym(RTLD_DEFAULT, "mono_domain_get");
-    m_assembly_open assembly_open = (m_assembly_open)dlsym(RTLD_DEFAULT, "mono_domain_assembly_open");
-    m_get_image get_image = (m_get_image)dlsym(RTLD_DEFAULT, "mono_assembly_get_image");
-    m_class_from_name class_from_name = (m_class_from_name)dlsym(RTLD_DEFAULT, "mono_class_from_name");
-    m_method_from_name method_from_name = (m_method_from_name)dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
-    m_runtime_invoke runtime_invoke = (m_runtime_invoke)dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
-    if (!domain_get || !assembly_open || !get_image || !class_from_name || !method_from_name || !runtime_invoke)
-        return 0;
-    void *asm_ = assembly_open(domain_get(), path);
-    if (!asm_) return 0;
-    void *cls = class_from_name(get_image(asm_), "ScintillaStandIn", "Host");
-    void *start = cls ? method_from_name(cls, "Start", 0) : 0;
-    if (!start) return 0;
+    fn f[6] = { MONO("domain_get"), MONO("domain_assembly_open"), MONO("assembly_get_image"),
+                MONO("class_from_name"), MONO("class_get_method_from_name"), MONO("runtime_invoke") };
+    for (int i = 0; i < 6; i++) if (!f[i]) return 0;
+    void *assembly = f[1](f[0](), path);
+    void *cls = assembly ? f[3](f[2](assembly), "ScintillaStandIn", "Host") : 0;
+    void *start = cls ? f[4](cls, "Start", 0) : 0;
     void *exc = 0;
-    runtime_invoke(start, 0, 0, &exc);
-    return exc == 0 && g_send != 0;
+    if (start) f[5](start, (void *)0, (void *)0, &exc);
+    return start && !exc && g_send;
 }
 
 /* Compares a UTF-16 file name (any folder, any case) with an ASCII name. */

@@ -58,7 +58,7 @@ public class DocumentTests
         Assert.Equal(2, Docs(f).Count);
         var seen = Answer(DialogResult.No);
         Cmd(f, "file.close");
-        Assert.Contains(seen, s => s.Contains("保存しますか"));
+        Assert.Contains("保存しますか", Assert.Single(seen));
         Assert.Single(Docs(f));
         Cmd(f, "file.close");
         Assert.Single(Docs(f));
@@ -88,9 +88,7 @@ public class DocumentTests
         var dir = TempDir();
         var big = Path.Combine(dir, "big.log");
         var line = "0123456789 ログの行 abcdefghij\n";
-        var sb = new StringBuilder();
-        while (Encoding.UTF8.GetByteCount(sb.ToString()) < 9 * 1024 * 1024) sb.Append(line, 0, line.Length).Append(line);
-        File.WriteAllText(big, sb.ToString());
+        File.WriteAllText(big, string.Concat(Enumerable.Repeat(line, 9 * 1024 * 1024 / Encoding.UTF8.GetByteCount(line) + 1)));
         var f = Start();
         var d = f.OpenFile(big)!;
         Assert.True(d.IsLoading);
@@ -133,7 +131,7 @@ public class DocumentTests
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
         var seen = Answer(DialogResult.Yes);
         Call(f, "CheckExternalChange", d);
-        Assert.Contains(seen, s => s.Contains("変更されました"));
+        Assert.Contains("変更されました", Assert.Single(seen));
         Assert.Equal("new", d.Editor.AllText());
         f.Close();
     });
@@ -181,7 +179,7 @@ public class DocumentTests
         f.Close();
         var seen = Answer(DialogResult.Yes);
         var g = Show();
-        Assert.Contains(seen, s => s.Contains("正常に終了しませんでした"));
+        Assert.Contains("正常に終了しませんでした", Assert.Single(seen));
         var r = Cur(g);
         Assert.Equal("消えては困る文章", r.Editor.AllText());
         Assert.True(r.Dirty);

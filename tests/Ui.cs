@@ -62,7 +62,9 @@ public static class Ui
         {
             var box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
             if (box == null) return;
-            seen.Add(string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)) + " " + box.Text);
+            // Mono's message box keeps its text in a field, not in a child control.
+            var text = box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(box);
+            seen.Add(text + " " + string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)));
             box.DialogResult = queue.Dequeue();
             if (queue.Count == 0) timer.Dispose();
         };

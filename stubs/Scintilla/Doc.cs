@@ -9,13 +9,15 @@ namespace ScintillaStandIn;
 public sealed unsafe class Doc
 {
     public readonly IntPtr Id;
-    public byte* P; public int Len, Cap;      // P[Len] is always 0
+    public byte* P; public int Len, Cap; // P[Len] is always 0
     public readonly List<int> Starts = new() { 0 };
-    public readonly List<int> Marks = new() { 0 };   // marker mask per line
+    public readonly List<int> Marks = new() { 0 }; // marker mask per line
     public readonly List<View> Views = new();
     public readonly Dictionary<int, List<(int s, int e, int v)>> Ind = new();
     public int Refs = 1, Eol;
     public bool ReadOnly, Collect = true;
+
+    [DllImport("libc")] static extern IntPtr memmove(byte* dst, byte* src, IntPtr n);
 
     sealed class Act { public bool Ins; public int Pos; public byte[] Data; }
     sealed class Group { public List<Act> Acts = new(); public bool Typing; }
@@ -80,13 +82,13 @@ public sealed unsafe class Doc
     void Record(Act a, bool typing)
     {
         if (!Collect) return;
-        if (_save > _undo.Count) _save = -1;   // the save point was in the discarded redo branch
+        if (_save > _undo.Count) _save = -1; // the save point was in the discarded redo branch
         _redo.Clear();
         if (_depth > 0 && _open != null) { _open.Acts.Add(a); return; }
         var last = _undo.Count > 0 ? _undo[_undo.Count - 1] : null;
         if (typing && _depth == 0 && last != null && last.Typing && _save != _undo.Count
             && last.Acts[0].Pos + last.Acts[0].Data.Length == a.Pos)
-        {   // consecutive typing is one undo step
+        { // consecutive typing is one undo step
             var o = last.Acts[0];
             var merged = new byte[o.Data.Length + a.Data.Length];
             o.Data.CopyTo(merged, 0); a.Data.CopyTo(merged, o.Data.Length);
@@ -112,6 +114,7 @@ public sealed unsafe class Doc
         var g = from[from.Count - 1];
         from.RemoveAt(from.Count - 1);
         (undo ? _redo : _undo).Add(g);
+        g.Typing = false;   // typing after an undo or redo starts a new step
         int caret = 0;
         for (int k = 0; k < g.Acts.Count; k++)
         {
@@ -127,7 +130,7 @@ public sealed unsafe class Doc
 
     void SavePointCheck(bool was)
     {
-        if (was != Modified) Notify(was ? 2002 : 2003);   // SCN_SAVEPOINTREACHED / LEFT
+        if (was != Modified) Notify(was ? 2002 : 2003); // SCN_SAVEPOINTREACHED / LEFT
     }
     void Notify(int code) { foreach (var v in Views.ToArray()) v.Notify(new SCNotification { code = code }); }
 
@@ -140,7 +143,7 @@ public sealed unsafe class Doc
             Cap = Math.Max(Len - del + n + 1, Cap * 2);
             P = (byte*)Marshal.ReAllocHGlobal((IntPtr)P, (IntPtr)Cap);
         }
-        Buffer.MemoryCopy(P + pos + del, P + pos + n, Cap - pos - n, Len - pos - del);
+        memmove(P + pos + n, P + pos + del, (IntPtr)(Len - pos - del)); // Mono's Buffer.MemoryCopy is not overlap-safe
         if (n > 0) Buffer.MemoryCopy(ins, P + pos, n, n);
         Len += n - del;
         P[Len] = 0;

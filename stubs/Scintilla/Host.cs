@@ -20,7 +20,9 @@ public static unsafe class Host
 {
     [DllImport("user32.dll")] static extern void WinStubSetSendCallback(IntPtr fn);
 
-    static SendFn _send, _direct;          // kept alive: native code holds their pointers
+    static readonly System.Reflection.PropertyInfo CreateParams = typeof(Control).GetProperty("CreateParams",
+        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+    static SendFn _send, _direct; // kept alive: native code holds their pointers
     static LoaderRelease _lRelease;
     static LoaderAdd _lAdd;
     static LoaderConvert _lConvert;
@@ -42,27 +44,17 @@ public static unsafe class Host
 
     static IntPtr OnSendMessage(IntPtr hwnd, int msg, IntPtr w, IntPtr l)
     {
-        try
-        {
-            var c = Control.FromHandle(hwnd);
-            if (c == null) return IntPtr.Zero;
-            var v = ViewOf(c);
-            if (msg == 2184) return _directPtr;   // SCI_GETDIRECTFUNCTION
-            if (msg == 2185) return v.Ptr;        // SCI_GETDIRECTPOINTER
-            return v.Message(msg, w, l);
-        }
-        catch (Exception e) { Console.Error.WriteLine("Scintilla stand-in: " + e); return IntPtr.Zero; }
+        // Only windows of the class "Scintilla" are answered; messages to other windows do nothing.
+        var c = Control.FromHandle(hwnd);
+        if (c == null || (!Views.ContainsKey(c) && (CreateParams.GetValue(c) as CreateParams)?.ClassName != "Scintilla")) return IntPtr.Zero;
+        return Call(ViewOf(c), msg, w, l);
     }
 
-    static IntPtr OnDirect(IntPtr ptr, int msg, IntPtr w, IntPtr l)
+    static IntPtr OnDirect(IntPtr ptr, int msg, IntPtr w, IntPtr l) => ViewIds.TryGetValue(ptr, out var v) ? Call(v, msg, w, l) : IntPtr.Zero;
+
+    static IntPtr Call(View v, int msg, IntPtr w, IntPtr l)
     {
-        try
-        {
-            if (!ViewIds.TryGetValue(ptr, out var v)) return IntPtr.Zero;
-            if (msg == 2184) return _directPtr;
-            if (msg == 2185) return v.Ptr;
-            return v.Message(msg, w, l);
-        }
+        try { return msg == 2184 ? _directPtr : msg == 2185 ? v.Ptr : v.Message(msg, w, l); } // SCI_GETDIRECTFUNCTION, SCI_GETDIRECTPOINTER
         catch (Exception e) { Console.Error.WriteLine("Scintilla stand-in: " + e); return IntPtr.Zero; }
     }
 

@@ -67,7 +67,7 @@ public sealed unsafe partial class View
         try
         {
             Marshal.StructureToPtr(n, p, false);
-            WndProc.Invoke(C, new object[] { Message.Create(C.Handle, 0x204E, IntPtr.Zero, p) });
+            WndProc.Invoke(C, new object[] { System.Windows.Forms.Message.Create(C.Handle, 0x204E, IntPtr.Zero, p) });
         }
         catch (TargetInvocationException e) { Application.OnThreadException(e.InnerException); }
         finally { Marshal.FreeHGlobal(p); }
@@ -201,10 +201,9 @@ public sealed unsafe partial class View
     {
         if (D.ReadOnly) return false;
         int s = SelStart, e = SelEnd;
-        D.BeginUndo();
-        if (e > s) D.Delete(s, e - s);
-        D.Insert(s, text, n, typing);
-        D.EndUndo();
+        if (e > s) { D.BeginUndo(); D.Delete(s, e - s); }
+        D.Insert(s, text, n, typing && e == s);
+        if (e > s) D.EndUndo();
         Sel(s + n, s + n, true);
         return true;
     }
