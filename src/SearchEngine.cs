@@ -222,7 +222,7 @@ public static class SearchEngine
             string text = ed.Range(start, end);
             // When before lies past this chunk, limit is text.Length+1. This lets an empty match
             // at the very end of the chunk qualify.
-            int limit = (before >= end) ? text.Length + 1 : Encoding.UTF8.GetCharCount(ed.RangeBytes(start, before));
+            int limit = (before > end) ? text.Length + 1 : Encoding.UTF8.GetCharCount(ed.RangeBytes(start, before));
             Match? last = null;
             for (var m = re.Match(text); m.Success && m.Index < limit; m = m.NextMatch())
             {
