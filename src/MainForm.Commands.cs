@@ -164,6 +164,8 @@ public sealed partial class MainForm
         _miWrap.Checked = _s.WordWrap; _miWs.Checked = _s.ShowWhitespace; _miLineNo.Checked = _s.LineNumbers;
         _miDark.Checked = _theme.IsDark; _miOutline.Checked = _s.ShowOutline;
         _miMinimap.Checked = _s.ShowMinimap; _miToolbar.Checked = _s.ShowToolbar;
+        // The toolbar is built after the menus' first call.
+        if (_tbWrap != null) { _tbWrap.Checked = _s.WordWrap; _tbOutline.Checked = _s.ShowOutline; }
     }
 
     /// <summary>A one-line question; null when cancelled.</summary>

@@ -295,6 +295,7 @@ public sealed partial class MainForm
     {
         _statusTimer.Stop(); _statusTimer.Start();
         RequestHighlights();
+        _minimap.Invalidate();
     }
 
     private void OnDocEdited(EditorDoc d)
@@ -328,10 +329,18 @@ public sealed partial class MainForm
     {
         _theme = Theme.Get(_s.Theme);
         var t = _theme;
-        foreach (Control c in new Control[] { _menu, _toolbar, _status, _outline, _grepPanel, _grepList, _grepHeader, _filterBar, _host })
+        // Menus, drop-downs, context menus, the toolbar and the status bar draw through the manager's renderer.
+        ToolStripManager.Renderer = new ThemeRenderer(t);
+        _status.RenderMode = ToolStripRenderMode.ManagerRenderMode;
+        foreach (Control c in new Control[] { _menu, _toolbar, _status, _outline, _grepPanel, _grepList, _grepHeader, _filterBar, _host, _outerSplit, _split })
         {
             c.BackColor = t.Panel;
             c.ForeColor = t.PanelFore;
+        }
+        foreach (Control c in new Control[] { _minimap, _filterBox })
+        {
+            c.BackColor = t.Back;
+            c.ForeColor = t.Fore;
         }
         _tabs.ApplyTheme(t);
         foreach (var d in Docs) d.ApplyAppearance(t, _s);

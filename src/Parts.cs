@@ -1,16 +1,5 @@
 namespace DaltaZo;
 
-/// <summary>Outline of the current document; Jump gives the line to go to (issue [G] completes it).</summary>
-public sealed class OutlinePanel : Control
-{
-    public event Action<int>? Jump;
-}
-
-/// <summary>The document in small (issue [G]).</summary>
-public sealed class Minimap : Control
-{
-}
-
 public sealed class PluginHost
 {
 }

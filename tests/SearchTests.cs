@@ -67,7 +67,7 @@ public class SearchTests
         Key(box, Keys.Enter);
         Assert.StartsWith("正規表現の誤り", Field<Label>(f, "_filterInfo").Text);
         Key(box, Keys.Escape);
-        Assert.Equal(1, ed.Send(2236));      // SCI_GETALLLINESVISIBLE
+        Assert.Equal(1, ed.Send(2228, 1));   // SCI_GETLINEVISIBLE
         Assert.False(Field<FlowLayoutPanel>(f, "_filterBar").Visible);
         Done(f);
     });
