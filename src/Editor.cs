@@ -91,11 +91,7 @@ public sealed partial class SciEditor : Control
     /// <summary>Sends a message through the direct function. Creates the window first when needed.</summary>
     public unsafe nint Send(int msg, nint wParam = 0, nint lParam = 0)
     {
-        if (_fn == null)
-        {
-            var h = Handle; // OnHandleCreated sets _fn
-            if (_fn == null) return SendMessage(h, msg, wParam, lParam);
-        }
+        if (_fn == null) _ = Handle; // OnHandleCreated sets _fn
         return _fn(_ptr, msg, wParam, lParam);
     }
 

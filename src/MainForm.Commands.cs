@@ -128,10 +128,7 @@ public sealed partial class MainForm
         foreach (var id in new[] { "edit.undo", "edit.redo", "", "edit.cut", "edit.copy", "edit.paste", "", "edit.selectall" })
         {
             if (id == "") { _editMenu.Items.Add(new ToolStripSeparator()); continue; }
-            var c = _cmds.Get(id)!;
-            var mi = new ToolStripMenuItem(c.Name) { ShortcutKeyDisplayString = c.DefaultKeys, Tag = c };
-            mi.Click += (_, _) => c.Run?.Invoke();
-            _editMenu.Items.Add(mi);
+            _editMenu.Items.Add(MenuItem(_cmds.Get(id)!));
         }
         _editMenu.Opening += (_, _) => UpdateEditItems(_editMenu.Items);
         // The tab bar selects the tab under the mouse before it asks for this menu.

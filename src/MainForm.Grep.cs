@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace DaltaZo;
 
 /// <summary>
@@ -133,11 +131,8 @@ public sealed partial class MainForm
         {
             var ed = d.ActiveEditor;
             if (h.Line >= ed.LineCount) return;
-            var text = ed.LineText(h.Line);
-            int col = Math.Min(h.Column, text.Length), end = Math.Min(h.Column + h.Length, text.Length);
-            int start = ed.LineStart(h.Line) + Encoding.UTF8.GetByteCount(text.Substring(0, col));
             GoToLineInEditor(ed, h.Line);
-            ed.Select(start, start + Encoding.UTF8.GetByteCount(text.Substring(col, end - col)));
+            ed.Select(PosOf(ed, h.Line, h.Column), PosOf(ed, h.Line, h.Column + h.Length));
         }
         bool shown = false;
         var doc = OpenFile(h.File, afterLoad: d => { shown = true; Show(d); });

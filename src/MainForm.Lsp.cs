@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace DaltaZo;
 
 /// <summary>
@@ -97,7 +95,7 @@ public sealed partial class MainForm
         {
             if (t.IsFaulted || t.Result == null) { SetStatusMessage("定義が見つかりません"); return; }
             if (OpenFile(t.Result.Path) is not { IsLoading: false } doc) return;
-            var pos = LspPos(doc.ActiveEditor, t.Result.Line, t.Result.Character);
+            var pos = PosOf(doc.ActiveEditor, t.Result.Line, t.Result.Character);
             doc.ActiveEditor.Select(pos, pos);
         })));
     }
@@ -120,7 +118,7 @@ public sealed partial class MainForm
         ed.Send(Sci.SCI_INDICATORCLEARRANGE, 0, ed.Length);
         foreach (var x in list)
         {
-            int s = LspPos(ed, x.Line, x.Character), e = LspPos(ed, x.EndLine, x.EndCharacter);
+            int s = PosOf(ed, x.Line, x.Character), e = PosOf(ed, x.EndLine, x.EndCharacter);
             // An empty range still marks one character.
             if (e <= s) e = Math.Min(s + 1, ed.Length);
             ed.Send(Sci.SCI_INDICATORFILLRANGE, s, e - s);
@@ -133,16 +131,8 @@ public sealed partial class MainForm
     {
         if (d.FilePath == null || !_diags.TryGetValue(d.FilePath, out var list)) return;
         int caret = ed.Caret;
-        var hit = list.FirstOrDefault(x => LspPos(ed, x.Line, x.Character) <= caret && caret <= LspPos(ed, x.EndLine, x.EndCharacter));
+        var hit = list.FirstOrDefault(x => PosOf(ed, x.Line, x.Character) <= caret && caret <= PosOf(ed, x.EndLine, x.EndCharacter));
         if (hit != null) SetStatusMessage(hit.Message);
         else if (list.Any(x => x.Message == _stMsg.Text)) SetStatusMessage("");
-    }
-
-    /// <summary>Byte position in the editor of an LSP position (0-based line, UTF-16 character).</summary>
-    private static int LspPos(SciEditor ed, int line, int character)
-    {
-        if (line >= ed.LineCount) return ed.Length;
-        var text = ed.LineText(line);
-        return ed.LineStart(line) + Encoding.UTF8.GetByteCount(text.Substring(0, Math.Min(character, text.Length)));
     }
 }

@@ -88,6 +88,14 @@ public sealed partial class MainForm
     }
 
     /// <summary>Moves the caret to the start of a 0-based line and brings it near the middle.</summary>
+    /// <summary>Byte position in the editor of a 0-based line and UTF-16 column (clamped to the line).</summary>
+    private static int PosOf(SciEditor ed, int line, int column)
+    {
+        if (line >= ed.LineCount) return ed.Length;
+        var text = ed.LineText(line);
+        return ed.LineStart(line) + Encoding.UTF8.GetByteCount(text.Substring(0, Math.Min(column, text.Length)));
+    }
+
     private bool GoToLineInEditor(SciEditor ed, int line)
     {
         ed.GotoLineCentered(line);

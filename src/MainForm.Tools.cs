@@ -44,10 +44,8 @@ public sealed partial class MainForm
         {
             var ed = d.ActiveEditor;
             int line = Math.Min(r.Line - 1, ed.LineCount - 1);
-            var text = ed.LineText(line);
-            int col = Math.Clamp(r.Column - 1, 0, text.Length);
             GoToLineInEditor(ed, line);
-            ed.GotoPos(ed.LineStart(line) + System.Text.Encoding.UTF8.GetByteCount(text.Substring(0, col)));
+            ed.GotoPos(PosOf(ed, line, Math.Max(0, r.Column - 1)));
         }
         SetStatusMessage(r.Message);
     }
