@@ -75,7 +75,16 @@ public sealed class EditorDoc : IDisposable
     public void RaiseStateChanged() => StateChanged?.Invoke(this);
 
     public string Id { get; } = Guid.NewGuid().ToString("N");
-    public string? FilePath { get; set; }
+    /// <summary>A number taken just before the path came (the tab is made before the file is read) is given back.</summary>
+    public string? FilePath
+    {
+        get;
+        set
+        {
+            if (value != null && _untitledNo != 0 && _untitledNo == _untitledCount) { _untitledCount--; _untitledNo = 0; }
+            field = value;
+        }
+    }
     public string Title => FilePath != null ? Path.GetFileName(FilePath)
         : "無題" + (_untitledNo != 0 ? _untitledNo : _untitledNo = ++_untitledCount);
     public FileFormat Format { get; set; } = new("UTF-8", false, "\r\n");

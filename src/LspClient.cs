@@ -159,9 +159,10 @@ public sealed class LspClient
             else if ((string)method! == "textDocument/publishDiagnostics")
             {
                 int At(JsonNode d, string end, string part) => (int)d["range"]![end]![part]!;
+                // A message of several lines is shown on one line (the status bar).
                 Diagnostics?.Invoke(ToPath((string)m["params"]!["uri"]!), m["params"]!["diagnostics"]!.AsArray().Select(d => new LspDiagnostic(
                     At(d!, "start", "line"), At(d!, "start", "character"), At(d!, "end", "line"), At(d!, "end", "character"),
-                    (int?)d!["severity"] ?? 1, (string)d["message"]!)).ToList());
+                    (int?)d!["severity"] ?? 1, string.Join(" ", ((string)d["message"]!).Split('\n').Select(l => l.Trim())))).ToList());
             }
             return;
         }

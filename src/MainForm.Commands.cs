@@ -135,11 +135,11 @@ public sealed partial class MainForm
         _tabMenu.Items.Add("閉じる", null, (_, _) => { if (_cur != null) CloseDoc(_cur); });
     }
 
-    /// <summary>Keys of the command table; edit keys stay with a focused text box.</summary>
+    /// <summary>Keys of the command table; edit keys stay with a focused text box (the key message's window).</summary>
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         var c = _cmds.ForKeys(keyData);
-        if (c != null && !(c.Category == "編集" && ActiveControl is TextBoxBase))
+        if (c != null && !(c.Category == "編集" && FromChildHandle(msg.HWnd) is TextBoxBase))
         {
             c.Run?.Invoke();
             return true;

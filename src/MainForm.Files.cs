@@ -93,6 +93,8 @@ public sealed partial class MainForm
             d.Editor.ReadOnly = false;
             d.IsLoading = false;
             Opened(d, encoding, afterLoad);
+            // Activation skipped the outline and the language server while the text was loading.
+            if (d == _cur) { if (_s.ShowOutline) RefreshOutline(); OnDocActivated(d); }
             SetStatusMessage("読み込みました: " + path);
         })));
         return d;
@@ -130,6 +132,8 @@ public sealed partial class MainForm
             return false;
         }
         bool renamed = d.FilePath != path;
+        // The language server closes the old path and opens the new one.
+        if (renamed) LspDocClosed(d);
         d.FilePath = path;
         d.Recovered = false;
         d.Editor.SetSavePoint();
@@ -137,7 +141,7 @@ public sealed partial class MainForm
         _backup.Remove(d.Id);
         d.BackedUpVersion = d.Version;
         try { VersionHistory.Add(path, text, reason); } catch (IOException) { }
-        if (renamed) d.ApplyAppearance(_theme, _s, Language.ForPath(path));
+        if (renamed) { d.ApplyAppearance(_theme, _s, Language.ForPath(path)); LspDocOpened(d); }
         d.RaiseStateChanged();
         SetStatusMessage("保存しました: " + path);
         return true;

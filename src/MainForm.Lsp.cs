@@ -36,7 +36,7 @@ public sealed partial class MainForm
         })));
     }
 
-    /// <summary>Edits go after _lspTimer's pause; a document new to the server (text just loaded, saved under a new name) is opened then.</summary>
+    /// <summary>Edits go after _lspTimer's pause; a document new to the server is opened then.</summary>
     private void LspDocChanged(EditorDoc d)
     {
         _lspChanged.Add(d);

@@ -290,6 +290,8 @@ public sealed partial class MainForm : Form
                     var d = CreateDoc();
                     d.LoadText(text, new FileFormat(m.Encoding, m.Bom, m.Eol), m.OriginalPath);
                     d.Recovered = true;
+                    // Only a later change of the file is offered for reload.
+                    if (m.OriginalPath != null) d.FileTimeUtc = File.GetLastWriteTimeUtc(m.OriginalPath);
                     d.BackedUpVersion = -1;
                     d.ApplyAppearance(_theme, _s, Language.ForPath(m.OriginalPath));
                     d.RaiseStateChanged();

@@ -10,7 +10,7 @@ command -v gcc >/dev/null || need+=(gcc libc6-dev)
 command -v mono >/dev/null || need+=(mono-complete)
 if [ ${#need[@]} -gt 0 ]; then
   sudo=""; [ "$(id -u)" -ne 0 ] && sudo=sudo
-  $sudo apt-get update && $sudo DEBIAN_FRONTEND=noninteractive apt-get install -y "${need[@]}"
+  $sudo apt-get update && $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y "${need[@]}"
 fi
 
 mkdir -p "$here/bin"

@@ -47,8 +47,15 @@ public class DocumentTests
     {
         var f = Start();
         f.AppSettings.NewFileEol = "LF";
+        var no = int.Parse(Cur(f).Title.Substring(2));
+        var file = Path.Combine(TempDir(), "t.txt");
+        File.WriteAllText(file, "");
+        f.OpenFile(file);
+        Cmd(f, "file.close");
         Cmd(f, "file.new");
         var d = Cur(f);
+        // A tab that got its file took no untitled number.
+        Assert.Equal($"無題{no + 1}", d.Title);
         Assert.Equal(2, Docs(f).Count);
         Assert.Equal("\n", d.Format.Eol);
         d.Editor.ReplaceSelection("書きかけ");
@@ -86,15 +93,20 @@ public class DocumentTests
     public void LargeFileLoadsInTheBackground() => Run(() =>
     {
         var dir = TempDir();
-        var big = Path.Combine(dir, "big.log");
+        var big = Path.Combine(dir, "big.md");
         var line = "0123456789 ログの行 abcdefghij\n";
-        File.WriteAllText(big, string.Concat(Enumerable.Repeat(line, 9 * 1024 * 1024 / Encoding.UTF8.GetByteCount(line) + 1)));
+        File.WriteAllText(big, "# 見出し\n" + string.Concat(Enumerable.Repeat(line, 9 * 1024 * 1024 / Encoding.UTF8.GetByteCount(line) + 1)));
         var f = Start();
+        f.AppSettings.ShowOutline = true;
+        f.AppSettings.LspServers["Markdown"] = "no-such-language-server";
         var d = f.OpenFile(big)!;
         Assert.True(d.IsLoading);
         WaitUntil(() => !d.IsLoading, 60000);
         Assert.Equal(new FileInfo(big).Length, d.Editor.Length);
         Assert.Equal("\n", d.Format.Eol);
+        // The loaded current document gets what activation gives: its outline, its language server.
+        Assert.Equal("見出し", ((ListBox)Field<OutlinePanel>(f, "_outline").Controls[0]).Items.Cast<string>().Single());
+        WaitUntil(() => Field<ToolStripStatusLabel>(f, "_stMsg").Text.Contains("言語サーバーを起動できません"));
         f.Close();
     });
 
@@ -166,7 +178,9 @@ public class DocumentTests
     [Fact]
     public void BackupIsRecoveredAfterACrash() => Run(() =>
     {
-        var f = Start();
+        var path = Path.Combine(TempDir(), "r.txt");
+        File.WriteAllText(path, "");
+        var f = Start(path);
         var d = Cur(f);
         d.Editor.ReplaceSelection("消えては困る文章");
         Call(f, "BackupNow", false);
@@ -183,6 +197,8 @@ public class DocumentTests
         var r = Cur(g);
         Assert.Equal("消えては困る文章", r.Editor.AllText());
         Assert.True(r.Dirty);
+        // The file itself did not change: no reload is offered.
+        Assert.Equal(File.GetLastWriteTimeUtc(path), r.FileTimeUtc);
         Assert.False(Directory.Exists(dead));
         r.Editor.SetSavePoint();
         r.Recovered = false;

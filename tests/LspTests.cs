@@ -11,6 +11,21 @@ public class LspTests
     private static string Status(MainForm f) => Field<ToolStripStatusLabel>(f, "_stMsg").Text;
     private static bool Marked(SciEditor ed, int pos) => ed.Send(Sci.SCI_INDICATORVALUEAT, 31, pos) != 0;
 
+    /// <summary>Types the path into the next save dialog (Mono's own form), then presses Save.</summary>
+    private static void AnswerSave(string path)
+    {
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is not { } dlg) return;
+            timer.Dispose();
+            All(dlg).Last(c => c.GetType() == typeof(ComboBox)).Text = path;
+            All(dlg).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+        };
+        timer.Start();
+    }
+
     [Fact]
     public void DiagnosticsOfTheServerAreMarkedAndShownAtTheCaret() => Run(() =>
     {
@@ -29,6 +44,17 @@ public class LspTests
         ed.ReplaceSelection("greet()");
         WaitUntil(() => Diags(f)[file].Count == 0, 60000);
         Assert.False(Marked(ed, at + 3));
+        // Saved under a new name, the document goes on with the server; a message of two lines shows on one.
+        var renamed = Path.Combine(Path.GetDirectoryName(file)!, "err2.py");
+        AnswerSave(renamed);
+        Cmd(f, "file.saveas");
+        ed.GotoPos(0);
+        ed.ReplaceSelection("x: str = 1\n");
+        WaitUntil(() => Diags(f).TryGetValue(renamed, out var l) && l.Count > 0, 60000);
+        Assert.True(Marked(ed, 9));
+        ed.GotoPos(9);
+        WaitUntil(() => Status(f).Contains("declared type"));
+        Assert.DoesNotContain("\n", Status(f));
         ed.SetSavePoint();
         f.Close();
     });

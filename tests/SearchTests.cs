@@ -66,6 +66,9 @@ public class SearchTests
         box.Text = "(";
         Key(box, Keys.Enter);
         Assert.StartsWith("正規表現の誤り", Field<Label>(f, "_filterInfo").Text);
+        // Edit keys in the box (its key message) stay with the box.
+        Assert.False((bool)Call(f, "ProcessCmdKey", Message.Create(box.Handle, 0x100, (nint)Keys.A, IntPtr.Zero), Keys.Control | Keys.A)!);
+        Assert.Equal(ed.SelStart, ed.SelEnd);
         Key(box, Keys.Escape);
         Assert.Equal(1, ed.Send(2228, 1));   // SCI_GETLINEVISIBLE
         Assert.False(Field<FlowLayoutPanel>(f, "_filterBar").Visible);
