@@ -13,18 +13,7 @@ public class ExtrasTests
 
     /// <summary>Types the text into the next input dialog, then OK.</summary>
     private static void AnswerText(string text)
-    {
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is not { } dlg) return;
-            timer.Dispose();
-            All(dlg).OfType<TextBox>().First().Text = text;
-            dlg.DialogResult = DialogResult.OK;
-        };
-        timer.Start();
-    }
+        => OnDialog(dlg => { All(dlg).OfType<TextBox>().First().Text = text; dlg.DialogResult = DialogResult.OK; });
 
     private static string Status(MainForm f) => Field<ToolStripStatusLabel>(f, "_stMsg").Text;
 

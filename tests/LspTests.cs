@@ -11,21 +11,6 @@ public class LspTests
     private static string Status(MainForm f) => Field<ToolStripStatusLabel>(f, "_stMsg").Text;
     private static bool Marked(SciEditor ed, int pos) => ed.Send(Sci.SCI_INDICATORVALUEAT, 31, pos) != 0;
 
-    /// <summary>Types the path into the next save dialog (Mono's own form), then presses Save.</summary>
-    private static void AnswerSave(string path)
-    {
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is not { } dlg) return;
-            timer.Dispose();
-            All(dlg).Last(c => c.GetType() == typeof(ComboBox)).Text = path;
-            All(dlg).OfType<Button>().First(b => b.Text == "Save").PerformClick();
-        };
-        timer.Start();
-    }
-
     [Fact]
     public void DiagnosticsOfTheServerAreMarkedAndShownAtTheCaret() => Run(() =>
     {
@@ -46,7 +31,8 @@ public class LspTests
         Assert.False(Marked(ed, at + 3));
         // Saved under a new name, the document goes on with the server; a message of two lines shows on one.
         var renamed = Path.Combine(Path.GetDirectoryName(file)!, "err2.py");
-        AnswerSave(renamed);
+        // Mono's own save dialog: its file name box, then Save.
+        OnDialog(dlg => { All(dlg).Last(c => c.GetType() == typeof(ComboBox)).Text = renamed; All(dlg).OfType<Button>().First(b => b.Text == "Save").PerformClick(); });
         Cmd(f, "file.saveas");
         ed.GotoPos(0);
         ed.ReplaceSelection("x: str = 1\n");

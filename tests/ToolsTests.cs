@@ -25,7 +25,6 @@ public class ToolsTests
 
     private static void Done() { var e = _error; _error = null; if (e != null) throw new Exception(e.Message, e); }
 
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
     private static void Click(Control form, string text) => All(form).OfType<Button>().First(b => b.Text == text).PerformClick();
 
     [Fact]

@@ -72,6 +72,21 @@ public static class Ui
         return seen;
     }
 
+    /// <summary>Runs act on the next modal dialog (inside its modal loop).</summary>
+    public static void OnDialog(Action<Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is not { } dlg) return;
+            timer.Dispose();
+            act(dlg);
+        };
+        timer.Start();
+    }
+
+    public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
     /// <summary>A fresh data folder, then the main window as Program starts it, shown.</summary>
     public static MainForm Start(params string[] files)
     {
