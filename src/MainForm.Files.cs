@@ -316,6 +316,8 @@ public sealed partial class MainForm
     private void OnDocClosing(EditorDoc d)
     {
         if (_tails.TryGetValue(d, out var tail)) { tail.Dispose(); _tails.Remove(d); }
+        // A view keeps its diagnostics hook through a rename (Save As); a closed one lets it go.
+        foreach (var v in d.Views) _diagHooked.Remove(v);
         LspDocClosed(d);
     }
 

@@ -65,7 +65,6 @@ public sealed partial class MainForm
     private void LspDocClosed(EditorDoc d)
     {
         _lspChanged.Remove(d);
-        foreach (var v in d.Views) _diagHooked.Remove(v);
         if (d.FilePath != null) _diags.Remove(d.FilePath);
         if (_lspOpenMap?.TryGetValue(d, out var o) != true) return;
         _lspOpenMap.Remove(d);

@@ -87,7 +87,6 @@ public sealed partial class MainForm
         new CommandPalette(items, _theme, line => CurrentEditor is { } ed && GoToLineInEditor(ed, line - 1)).ShowOver(this);
     }
 
-    /// <summary>Moves the caret to the start of a 0-based line and brings it near the middle.</summary>
     /// <summary>Byte position in the editor of a 0-based line and UTF-16 column (clamped to the line).</summary>
     private static int PosOf(SciEditor ed, int line, int column)
     {
@@ -96,6 +95,7 @@ public sealed partial class MainForm
         return ed.LineStart(line) + Encoding.UTF8.GetByteCount(text.Substring(0, Math.Min(column, text.Length)));
     }
 
+    /// <summary>Moves the caret to the start of a 0-based line and brings it near the middle.</summary>
     private bool GoToLineInEditor(SciEditor ed, int line)
     {
         ed.GotoLineCentered(line);
