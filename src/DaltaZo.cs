@@ -55,10 +55,10 @@ public sealed class BackupManager
         if (!Directory.Exists(AppInfo.BackupDir)) return list;
         foreach (var folder in Directory.GetDirectories(AppInfo.BackupDir))
         {
-            // Skip our own folder and folders whose PID is still running as this editor. A folder
-            // whose name is not a number is always scanned, and deleted if it has no usable
-            // backup.
-            if (int.TryParse(Path.GetFileName(folder), out var pid) && (pid == Environment.ProcessId || IsOurProcessAlive(pid))) continue;
+            // Skip our own folder, folders whose PID is still running as this editor and _old,
+            // which keeps the declined backups. Any other folder whose name is not a number is
+            // scanned, and deleted if it has no usable backup.
+            if (Path.GetFileName(folder) == "_old" || int.TryParse(Path.GetFileName(folder), out var pid) && (pid == Environment.ProcessId || IsOurProcessAlive(pid))) continue;
             foreach (var json in Directory.GetFiles(folder, "*.json"))
             {
                 var meta = Settings.LoadJson<BackupMeta>(json);

@@ -218,7 +218,6 @@ public sealed partial class MainForm : Form
         // 30000 ms. Each tick backs up the documents and also saves the session.
         _backupTimer.Interval = Math.Max(5, _s.BackupIntervalSec) * 1000;
         _backupTimer.Tick += (_, _) => { BackupNow(false); SaveSession(); };
-        _backupTimer.Start();
         _statusTimer.Tick += (_, _) => { _statusTimer.Stop(); UpdateStatus(); };
         DropFiles.Dropped += OnEditorFilesDropped;
         // Removing the handler on close stops the Dropped event from calling into a closed form.
@@ -247,8 +246,9 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Recovery runs first, so recovered documents come before session files, and session files
-    /// come before command-line files. NewDoc runs only when nothing was opened. RemindPurchase is
-    /// posted with BeginInvoke so it runs after this handler returns.
+    /// come before command-line files. NewDoc runs only when nothing was opened. The backup timer
+    /// starts only then, so no tick during the recovery question saves an empty session.
+    /// RemindPurchase is posted with BeginInvoke so it runs after this handler returns.
     /// </summary>
     protected override void OnShown(EventArgs e)
     {
@@ -259,6 +259,7 @@ public sealed partial class MainForm : Form
         if (_s.RestoreSession) RestoreSession();
         foreach (var f in _startupFiles) OpenFile(f);
         if (!Docs.Any()) NewDoc();
+        _backupTimer.Start();
         Activate();
         BeginInvoke(RemindPurchase);
         Trace.Mark("shown");

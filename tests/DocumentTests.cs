@@ -178,9 +178,13 @@ public class DocumentTests
     [Fact]
     public void BackupIsRecoveredAfterACrash() => Run(() =>
     {
-        var path = Path.Combine(TempDir(), "r.txt");
+        var dir = TempDir();
+        var path = Path.Combine(dir, "r.txt");
+        var other = Path.Combine(dir, "o.txt");
         File.WriteAllText(path, "");
-        var f = Start(path);
+        File.WriteAllText(other, "o");
+        var f = Start(other, path);
+        f.AppSettings.BackupIntervalSec = 5;
         var d = Cur(f);
         d.Editor.ReplaceSelection("消えては困る文章");
         Call(f, "BackupNow", false);
@@ -189,11 +193,19 @@ public class DocumentTests
         // A crash leaves the folder of a process that no longer runs.
         var dead = Path.Combine(AppInfo.BackupDir, "999999");
         Directory.Move(mine, dead);
+        // Backups declined at an earlier start stay in _old.
+        var kept = Path.Combine(AppInfo.BackupDir, "_old", "t", "1", "k.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
+        File.WriteAllText(kept, "");
         d.Editor.SetSavePoint();
         f.Close();
-        var seen = Answer(DialogResult.Yes);
+        // The question stays open longer than the backup interval: the session is kept.
+        var seen = new List<string>();
+        OnDialog(_ => { Pump(5500); seen = Answer(DialogResult.Yes); });
         var g = Show();
         Assert.Contains("正常に終了しませんでした", Assert.Single(seen));
+        Assert.Equal(new[] { path, other }, Docs(g).Select(x => x.FilePath));
+        Assert.True(File.Exists(kept));
         var r = Cur(g);
         Assert.Equal("消えては困る文章", r.Editor.AllText());
         Assert.True(r.Dirty);
