@@ -169,7 +169,10 @@ public sealed class CsvTableForm : Form
         pos = Math.Clamp(pos + Offset + 1, Offset, _data.Rows.Count);
         _data.Rows.Insert(pos, Enumerable.Repeat("", _data.ColumnCount).ToList());
         _data.Quoted.Insert(pos, Enumerable.Repeat(false, _data.ColumnCount).ToList());
-        _grid.RowCount++;
+        // The grid shows the data rows below the heading. On an empty document with the heading
+        // box on, the first row added becomes the heading, so a data row is added below it.
+        _grid.RowCount = _data.Rows.Count - Offset;
+        if (_grid.RowCount == 0) AddRow();
         Changed();
         _grid.Invalidate();
     }

@@ -63,11 +63,12 @@ internal static class Program
         // こちらで解決してから渡す（--new-window などのフラグは解決しない）
         string[] targets = args.Where(a => !a.StartsWith("--")).Select(Path.GetFullPath).ToArray();
         Mutex mutex = null;
+        bool created = false;
         if (settings.SingleInstance && !args.Contains("--new-window"))
         {
             // The mutex is named per session. Only the copy that created it goes on to run the
             // pipe server.
-            mutex = new Mutex(initiallyOwned: true, @"Local\DaltaZo_SingleInstance", out bool created);
+            mutex = new Mutex(initiallyOwned: true, @"Local\DaltaZo_SingleInstance", out created);
             // If the running copy cannot be reached within the timeout, this copy starts normally
             // with its own files instead of exiting.
             if (!created && SendToRunning(targets))
@@ -92,7 +93,7 @@ internal static class Program
         Application.ThreadException += (_, e) => form.OnFatal(e.Exception);
         AppDomain.CurrentDomain.UnhandledException += (_, e) => form.OnFatal(e.ExceptionObject as Exception);
 
-        if (mutex != null)
+        if (created)
             StartPipeServer(form);
 
         Application.Run(form);

@@ -275,6 +275,8 @@ public sealed class FindForm : Form
             // Remember.
             menu.Items.Add("履歴を消す", null, (_, _) => history.Clear());
         }
+        // Disposed once closed, after the clicked item's handler has run.
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
         menu.Show(anchor, new Point(0, anchor.Height));
     }
 

@@ -280,6 +280,7 @@ public sealed partial class MainForm : Form
             AppInfo.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
         if (r == DialogResult.Yes)
         {
+            int recovered = 0;
             foreach (var o in orphans)
             {
                 var m = o.M;
@@ -296,15 +297,20 @@ public sealed partial class MainForm : Form
                     d.BackedUpVersion = -1;
                     d.ApplyAppearance(_theme, _s, Language.ForPath(m.OriginalPath));
                     d.RaiseStateChanged();
+                    // Only a recovered document's backup is removed; one that failed stays.
+                    File.Delete(o.TextPath);
+                    File.Delete(Path.ChangeExtension(o.TextPath, ".json"));
+                    recovered++;
                 }
                 catch (Exception ex) { SetStatusMessage("復旧できませんでした: " + ex.Message); }
             }
-            // Backup folders are deleted only after the loop has tried every document, and the
-            // recovered text is then backed up again.
+            // Backup folders are deleted only after the loop has tried every document, and only
+            // when emptied; the recovered text is then backed up again.
             foreach (var dir in orphans.Select(o => o.Dir).Distinct())
-                try { Directory.Delete(dir, true); } catch { }
+                try { Directory.Delete(dir, false); } catch { }
             BackupNow(false);
-            SetStatusMessage($"{orphans.Count} 件を復旧しました。内容を確認して保存してください。");
+            // A failure's message stays in the status bar.
+            if (recovered == orphans.Count) SetStatusMessage($"{orphans.Count} 件を復旧しました。内容を確認して保存してください。");
         }
         else
         {

@@ -33,9 +33,9 @@ public static class SearchEngine
         return new Regex(p, opt, TimeSpan.FromSeconds(30));
     }
 
+    // Each line is escaped on its own, so a typed backslash before "n" is never read as a line end.
     public static string EscapeLiteral(string pattern) =>
-        Regex.Escape(pattern.Replace("\r\n", "\n").Replace('\r', '\n'))
-             .Replace(@"\n", @"(?:\r\n|\r|\n)");
+        string.Join(@"(?:\r\n|\r|\n)", pattern.Replace("\r\n", "\n").Split('\r', '\n').Select(Regex.Escape));
 
     /// <summary>拡張メニューの指定を .NET の正規表現に直す。</summary>
     public static string AdaptPattern(string pat)
@@ -161,7 +161,7 @@ public static class SearchEngine
 
         (int S, int E)? hit = forward
             ? FindForward(ed, re, Math.Clamp(caretE, rangeFrom, rangeTo), rangeTo, caretS == caretE ? caretS : -1)
-            : FindBackward(ed, re, rangeFrom, Math.Clamp(caretS, rangeFrom, rangeTo));
+            : FindBackward(ed, re, rangeFrom, Math.Clamp(caretS, rangeFrom, rangeTo), rangeTo);
         // A match found near the scope edge can reach past rangeTo. Such a hit counts as no hit at
         // all.
         if (hit is { } h && (h.S < rangeFrom || h.E > rangeTo)) hit = null;   // 検索範囲指定の外へは出ない
@@ -169,7 +169,7 @@ public static class SearchEngine
         bool wrapped = false;
         if (hit == null && o.WrapAround)
         {
-            hit = forward ? FindForward(ed, re, rangeFrom, rangeTo, -1) : FindBackward(ed, re, rangeFrom, rangeTo);
+            hit = forward ? FindForward(ed, re, rangeFrom, rangeTo, -1) : FindBackward(ed, re, rangeFrom, rangeTo, rangeTo);
             if (hit is { } h2 && (h2.S < rangeFrom || h2.E > rangeTo)) hit = null;
             wrapped = hit != null;
         }
@@ -206,7 +206,7 @@ public static class SearchEngine
         return null;
     }
 
-    private static (int S, int E)? FindBackward(SciEditor ed, Regex re, int from, int before)
+    private static (int S, int E)? FindBackward(SciEditor ed, Regex re, int from, int before, int to)
     {
         if (before <= from) return null;
 
@@ -223,12 +223,15 @@ public static class SearchEngine
             // When before lies past this chunk, limit is text.Length+1. This lets an empty match
             // at the very end of the chunk qualify.
             int limit = (before > end) ? text.Length + 1 : Encoding.UTF8.GetCharCount(ed.RangeBytes(start, before));
+            // A match may not end past the range end to, so an earlier one in the range is taken.
+            int endLimit = to < end ? Encoding.UTF8.GetCharCount(ed.RangeBytes(start, to)) : text.Length;
             Match? last = null;
             for (var m = re.Match(text); m.Success && m.Index < limit; m = m.NextMatch())
             {
                 if (m.Index >= limit) continue;
                 // ちょうど before に接する空マッチは採らない。
                 if (m.Length == 0 && m.Index == limit) continue;
+                if (m.Index + m.Length > endLimit) continue;
                 last = m;
             }
             if (last != null)
@@ -284,9 +287,9 @@ public static class SearchEngine
         if (o.Scope is (int sf, int st)) { from = Math.Clamp(sf, 0, to); to = Math.Clamp(st, from, to); }
         else if (useSel) { from = ed.SelStart; to = ed.SelEnd; }
 
-        // When working within a selection, chunks start exactly at the selection start and not at
-        // its line start, so text outside the selection is never rewritten.
-        var chunks = Chunks(ed, from, to, alignStart: !useSel);
+        // When working within a selection or a scope, chunks start exactly at its start and not at
+        // its line start, so text outside it is never rewritten.
+        var chunks = Chunks(ed, from, to, alignStart: !useSel && o.Scope == null);
         string repFmt = AdaptReplacement(o);
         string eol = ed.EolMode;
         int keepLine = ed.LineOf(ed.Caret), keepFirst = ed.FirstVisibleLine;

@@ -193,6 +193,10 @@ public class DocumentTests
         // A crash leaves the folder of a process that no longer runs.
         var dead = Path.Combine(AppInfo.BackupDir, "999999");
         Directory.Move(mine, dead);
+        // A backup that cannot be read is kept for later.
+        var unreadable = Path.Combine(dead, "bad.txt");
+        File.WriteAllText(Path.ChangeExtension(unreadable, ".json"), "{\"Id\":\"bad\"}");
+        System.Diagnostics.Process.Start("ln", $"-s gone {unreadable}")!.WaitForExit();
         // Backups declined at an earlier start stay in _old.
         var kept = Path.Combine(AppInfo.BackupDir, "_old", "t", "1", "k.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
@@ -211,7 +215,9 @@ public class DocumentTests
         Assert.True(r.Dirty);
         // The file itself did not change: no reload is offered.
         Assert.Equal(File.GetLastWriteTimeUtc(path), r.FileTimeUtc);
-        Assert.False(Directory.Exists(dead));
+        Assert.Equal(new[] { "bad.json", "bad.txt" }, Directory.GetFileSystemEntries(dead).Select(Path.GetFileName).OrderBy(x => x));
+        Assert.StartsWith("復旧できませんでした", Field<ToolStripStatusLabel>(g, "_stMsg").Text);
+        Directory.Delete(dead, true);
         r.Editor.SetSavePoint();
         r.Recovered = false;
         g.Close();

@@ -135,6 +135,8 @@ public class SearchTests
         var o = new SearchOptions { Regex = true, Replacement = @"\1/\n\12\\\$" };
         Assert.Equal("${1}/\r\n${1}2\\$$", SearchEngine.AdaptReplacement(o));
         Assert.Equal("$$1", SearchEngine.AdaptReplacement(new SearchOptions { Replacement = "$1" }));
+        // A literal backslash before "n" stays text; a line end matches any of them.
+        Assert.Matches(SearchEngine.Build(new SearchOptions { Pattern = @"C:\new" + "\n" }), @"C:\new" + "\r\n");
         // '$' ends a CRLF line without taking the '\r'; '.' does not take it either.
         var re = SearchEngine.Build(new SearchOptions { Pattern = "b.*$", Regex = true });
         Assert.Equal(new[] { "b1", "b2" }, re.Matches("b1\r\nb2").Cast<Match>().Select(m => m.Value));
@@ -150,6 +152,16 @@ public class SearchTests
         Assert.Equal((3, 5), (ed.SelStart, ed.SelEnd));
         Assert.True(SearchEngine.FindNext(ed, o, true, out var msg));
         Assert.Equal("文書の先頭に戻って検索しました", msg);
+        // A match running past the end of the scope gives way to an earlier one; replacing keeps
+        // to the scope too.
+        o.Scope = (0, 7);
+        ed.GotoPos(7);
+        Assert.True(SearchEngine.FindNext(ed, o, false, out _));
+        Assert.Equal((3, 5), (ed.SelStart, ed.SelEnd));
+        o = new SearchOptions { Pattern = "ab", Replacement = "X", Scope = (3, 8) };
+        Assert.Equal(2, SearchEngine.ReplaceAll(ed, o, out _));
+        Assert.Equal("ab X X\nx", ed.AllText());
+        ed.Undo();
         o = new SearchOptions { Pattern = "^|$", Regex = true, WrapAround = false };
         ed.GotoPos(0);
         SearchEngine.FindNext(ed, o, true, out _);

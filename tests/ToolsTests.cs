@@ -87,6 +87,19 @@ public class ToolsTests
         d.Editor.Undo();
         Assert.Equal("名前,数\na,10\nb,9\n", d.Editor.AllText());
         d.Editor.SetSavePoint();
+        // On an empty document with the heading box on, a row to type into comes below the heading.
+        Cmd(f, "file.new");
+        When<CsvTableForm>(c =>
+        {
+            Click(c, "行を下に追加");
+            var grid = All(c).OfType<DataGridView>().Single();
+            grid[0, 0].Value = "x";
+            Click(c, "文書に反映");
+        });
+        Cmd(f, "tools.csv");
+        Done();
+        Assert.Equal(Cur(f).Format.Eol + "x", Cur(f).Editor.AllText());
+        Cur(f).Editor.SetSavePoint();
         Pump(200);
         f.Close();
     });
