@@ -162,8 +162,8 @@ public static class SearchEngine
         (int S, int E)? hit = forward
             ? FindForward(ed, re, Math.Clamp(caretE, rangeFrom, rangeTo), rangeTo, caretS == caretE ? caretS : -1)
             : FindBackward(ed, re, rangeFrom, Math.Clamp(caretS, rangeFrom, rangeTo), rangeTo);
-        // A match found near the scope edge can reach past rangeTo. Such a hit counts as no hit at
-        // all.
+        // A backward search reads from the start of rangeFrom's line, so a hit can begin before
+        // rangeFrom. Such a hit counts as no hit at all.
         if (hit is { } h && (h.S < rangeFrom || h.E > rangeTo)) hit = null;   // 検索範囲指定の外へは出ない
 
         bool wrapped = false;
