@@ -46,7 +46,8 @@ public sealed partial class MainForm
         Add("view.zoomreset", "ズームを戻す", "表示", "Ctrl+0", () => ToggleSetting(s => s.Zoom = 0));
     }
 
-    private void BindPhase3Commands()
+    /// <summary>Find in files, definitions, bookmarks, the view parts and the tools.</summary>
+    private void BindExtraCommands()
     {
         void Add(string id, string name, string cat, string keys, Action run) => _cmds.Add(id, name, cat, keys, run);
         void OnCur(string id, string name, string cat, string keys, Action<EditorDoc> run) => Add(id, name, cat, keys, () => { if (_cur != null) run(_cur); });
@@ -92,7 +93,8 @@ public sealed partial class MainForm
         _miLineNo = ItemOf("view.lineno"); _miOutline = ItemOf("view.outline");
     }
 
-    private void BuildPhase3Menu()
+    /// <summary>The menu items of the minimap and toolbar toggles, then every check mark.</summary>
+    private void BuildExtraMenu()
     {
         _miMinimap = ItemOf("view.minimap"); _miToolbar = ItemOf("view.toolbar");
         UpdateChecks();

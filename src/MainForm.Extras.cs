@@ -1,8 +1,7 @@
 namespace DaltaZo;
 
 /// <summary>
-/// Macros, tail follow, bookmarks, split view, last edit position, auto-save and dropped files
-/// (issue [F]).
+/// Macros, tail follow, bookmarks, split view, last edit position, auto-save and dropped files.
 /// </summary>
 public sealed partial class MainForm
 {

@@ -321,7 +321,7 @@ public sealed partial class MainForm
         LspDocClosed(d);
     }
 
-    private void ShutdownPhase3()
+    private void StopBackgroundWork()
     {
         foreach (var t in new[] { _statusTimer, _highlightTimer, _outlineTimer, _autoSaveTimer, _lspTimer, _backupTimer }) t.Stop();
         _grepCts?.Cancel();

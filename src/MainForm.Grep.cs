@@ -1,7 +1,7 @@
 namespace DaltaZo;
 
 /// <summary>
-/// Find in files and replacing in its results (issue [D]).
+/// Find in files and replacing in its results.
 /// </summary>
 public sealed partial class MainForm
 {

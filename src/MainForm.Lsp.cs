@@ -1,7 +1,7 @@
 namespace DaltaZo;
 
 /// <summary>
-/// Diagnostics and go to definition through a language server (issue [H]): one server per
+/// Diagnostics and go to definition through a language server: one server per
 /// language (Settings.LspServers); its replies come to the UI thread through BeginInvoke.
 /// </summary>
 public sealed partial class MainForm

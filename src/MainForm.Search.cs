@@ -5,7 +5,7 @@ namespace DaltaZo;
 
 /// <summary>
 /// Find / replace, find again, the line filter bar, go to line, the command palette and the
-/// highlighting of the selected word (issue [C]).
+/// highlighting of the selected word.
 /// </summary>
 public sealed partial class MainForm
 {

@@ -1,7 +1,7 @@
 namespace DaltaZo;
 
 /// <summary>
-/// Version history, the CSV table and the JSON / XML formatters (issue [E]).
+/// Version history, the CSV table and the JSON / XML formatters.
 /// </summary>
 public sealed partial class MainForm
 {

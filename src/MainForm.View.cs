@@ -1,7 +1,7 @@
 namespace DaltaZo;
 
 /// <summary>
-/// Outline, minimap, toolbar, view settings and the licence state (issue [G]).
+/// Outline, minimap, toolbar, view settings and the licence state.
 /// </summary>
 public sealed partial class MainForm
 {
@@ -39,7 +39,7 @@ public sealed partial class MainForm
     }
 
     /// <summary>Places the filter bar and the minimap beside the documents.</summary>
-    private void SetupPhase3Layout()
+    private void SetupEditorArea()
     {
         _split.Panel1.Controls.Add(_minimap);
         _split.Panel1.Controls.Add(_filterBar);

@@ -168,11 +168,11 @@ public sealed partial class MainForm : Form
         Trace.Mark("ctor: start");
 
         BindCommands();
-        BindPhase3Commands();
+        BindExtraCommands();
         RefreshMacroCommands();
         Trace.Mark("ctor: commands");
         BuildMenu();
-        BuildPhase3Menu();
+        BuildExtraMenu();
         BuildToolbar();
         BuildStatus();
         SetupLicense();
@@ -181,8 +181,8 @@ public sealed partial class MainForm : Form
         Trace.Mark("ctor: menus");
 
         _split.Panel1.Controls.Add(_host);
-        SetupPhase3Layout();
-        Trace.Mark("ctor: phase3");
+        SetupEditorArea();
+        Trace.Mark("ctor: layout");
         _split.Panel2.Controls.Add(_grepPanel);
         _split.Panel2Collapsed = true;
 
@@ -222,7 +222,7 @@ public sealed partial class MainForm : Form
         DropFiles.Dropped += OnEditorFilesDropped;
         // Removing the handler on close stops the Dropped event from calling into a closed form.
         FormClosed += (_, _) => DropFiles.Dropped -= OnEditorFilesDropped;
-        FormClosed += (_, _) => ShutdownPhase3();
+        FormClosed += (_, _) => StopBackgroundWork();
 
         ApplyTheme();
         Trace.Mark("ctor: theme");

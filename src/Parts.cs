@@ -11,7 +11,7 @@ public sealed class AltKeyFilter
 /// <summary>How a line of a comparison differs.</summary>
 public enum DiffKind { Same, Added, Removed, Changed }
 
-/// <summary>Files dropped on the window or an editor (issue [F]).</summary>
+/// <summary>Files dropped on the window or an editor.</summary>
 public static class DropFiles
 {
     public static event Action<string[]>? Dropped;
