@@ -275,7 +275,7 @@ public sealed partial class SciEditor : Control
     /// <summary>
     /// The second message scrolls the view so the new caret is visible.
     /// </summary>
-    public void Select(int anchor, int caret) { Send(2160, anchor, caret); Send(2169, 0, 0); }
+    public void Select(int anchor, int caret) { Send(Sci.SCI_SETSEL, anchor, caret); Send(Sci.SCI_SCROLLCARET, 0, 0); }
     public void GotoPos(int pos) => Send(2025, pos, 0);
 
     /// <summary>行をほぼ画面中央へ寄せる</summary>

@@ -60,7 +60,7 @@ public sealed class HistoryForm : Form
         }));
         Controls.Add(_list); Controls.Add(box);
         Controls.Add(new Label { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8), ForeColor = SystemColors.GrayText,
-            Text = $"保存するたびに中身を残しています（1ファイル最新 {100} 版まで）。保存場所: {VersionHistory.Root}" });
+            Text = $"保存するたびに中身を残しています（1ファイル最新 {VersionHistory.MaxPerFile} 版まで）。保存場所: {VersionHistory.Root}" });
         // Activating a row, by double-click or Enter, runs the same action as the compare button.
         _list.ItemActivate += (_, _) => Act(compare);
         Fill();

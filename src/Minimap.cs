@@ -35,7 +35,7 @@ public sealed class Minimap : Control
     {
         if (Source?.Invoke() is not { IsHandleCreated: true } ed) return null;
         int lines = ed.LineCount, onScreen = ed.LinesOnScreen;
-        int first = (int)ed.Send(2221, ed.FirstVisibleLine); // SCI_DOCLINEFROMVISIBLE
+        int first = (int)ed.Send(Sci.SCI_DOCLINEFROMVISIBLE, ed.FirstVisibleLine);
         return (ed, lines, first, onScreen, TopLine(lines, first, onScreen, Height / LinePx));
     }
 

@@ -23,7 +23,7 @@ public sealed class VersionEntry
 /// </summary>
 public static class VersionHistory
 {
-    private const int MaxPerFile = 100;
+    public const int MaxPerFile = 100;
 
     public static string Root => Path.Combine(AppInfo.DataDir, "history");
 
