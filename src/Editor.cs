@@ -443,7 +443,7 @@ public sealed partial class SciLoader
     /// <summary>
     /// The span is pinned only while the call runs, so the loader must copy the data it is given.
     /// </summary>
-    public unsafe int AddData(ReadOnlySpan<byte> data) { fixed (byte* p = data) return AddData(p, (nint)data.Length); }
+    public unsafe int AddData(ReadOnlySpan<byte> data) { fixed (byte* p = data) return AddData(p, data.Length); }
 
     /// <summary>ILoader::AddData (slot 1). Returns 0 (SC_STATUS_OK) on success.</summary>
     private unsafe int AddData(byte* data, nint length)

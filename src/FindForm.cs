@@ -106,7 +106,7 @@ public sealed class FindForm : Form
             Dock = DockStyle.Fill,
             WrapContents = false,
         };
-        foreach (Button b in new[] { bFind, bPrev, _bReplace, _bReplaceAll, bCount, bMark, bClose })
+        foreach (var b in new[] { bFind, bPrev, _bReplace, _bReplaceAll, bCount, bMark, bClose })
         {
             b.Width = 150;
             col3.Controls.Add(b);
@@ -252,11 +252,8 @@ public sealed class FindForm : Form
     {
         var menu = new ContextMenuStrip();
         if (history.Count == 0) menu.Items.Add(new ToolStripMenuItem("（履歴なし）") { Enabled = false });
-        foreach (var h in history.Take(30))
+        foreach (var pattern in history.Take(30))
         {
-            // Copied into a local per iteration so each menu item's handler restores its own
-            // entry.
-            string pattern = h;
             // Line breaks are shown as a symbol so each entry stays on one menu line; the full
             // text is still restored on click.
             string item = pattern.Replace("\r\n", " ⏎ ").Replace("\n", " ⏎ ");

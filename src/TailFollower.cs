@@ -74,7 +74,7 @@ public sealed class TailFollower : IDisposable
         ed.SetSavePoint();
         try { _doc.FileTimeUtc = File.GetLastWriteTimeUtc(_path); } catch { }
         // 末尾にいたビューだけ追従
-        foreach (SciEditor v in _doc.Views)
+        foreach (var v in _doc.Views)
             if (v == ed ? atEnd : v.LineOf(v.Caret) >= v.LineCount - 2 - CountLines(utf8))
             {
                 v.GotoPos(v.Length);
