@@ -8,7 +8,7 @@ using System.Windows.Forms;
 public sealed partial class SciEditor : Control
 {
     /// <summary>
-    /// Direct function pointer into Scintilla, used by Send.
+    /// Scintilla's direct pointer (SCI_GETDIRECTPOINTER), passed to _fn by Send.
     /// </summary>
     private nint _ptr;
 

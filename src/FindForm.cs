@@ -332,9 +332,9 @@ public sealed class FindForm : Form
             Rectangle wa = Screen.FromControl(_main).WorkingArea;
             // When maximized, the main bounds extend past the work area, so the work area is used
             // as the reference instead.
-            Rectangle ok = _main.WindowState == FormWindowState.Maximized ? wa : _main.Bounds;
-            int x = ok.Right - Width - Dpi.Px(this, 40);
-            int y = ok.Top + Dpi.Px(this, 110);
+            Rectangle main = _main.WindowState == FormWindowState.Maximized ? wa : _main.Bounds;
+            int x = main.Right - Width - Dpi.Px(this, 40);
+            int y = main.Top + Dpi.Px(this, 110);
             // Math.Max keeps the clamp upper bound at or above the lower bound; Math.Clamp throws
             // when min exceeds max, which would happen if the window is wider or taller than the
             // work area.

@@ -45,7 +45,7 @@ public sealed class HistoryForm : Form
         box.Controls.Add(B("この版に戻す", () => {
             var e = Sel();
             if (e is null) return;
-            if (MessageBox.Show(this, $"{Lab(e)}に戻します（Ctrl+Z で今の内容に戻せます）。よろしいですか？",
+            if (MessageBox.Show(this, $"{VersionLabel(e)}に戻します（Ctrl+Z で今の内容に戻せます）。よろしいですか？",
                 Text, MessageBoxButtons.OKCancel) != DialogResult.OK) return;
             restore(VersionHistory.Read(e));
             Close();
@@ -71,7 +71,7 @@ public sealed class HistoryForm : Form
     /// The label uses 24-hour time with seconds. It serves as the compare or tab title and also
     /// appears in the restore prompt.
     /// </summary>
-    internal static string Lab(VersionEntry e) => $"{e.Time:yyyy/MM/dd HH:mm:ss} の版";
+    internal static string VersionLabel(VersionEntry e) => $"{e.Time:yyyy/MM/dd HH:mm:ss} の版";
 
     private VersionEntry? Sel()
         => _list.SelectedItems.Count == 0 ? null : (VersionEntry)_list.SelectedItems[0].Tag!;
@@ -79,7 +79,7 @@ public sealed class HistoryForm : Form
     private void Act(Action<string, string> act)
     {
         var e = Sel(); if (e is null) return;
-        act(Lab(e), VersionHistory.Read(e));
+        act(VersionLabel(e), VersionHistory.Read(e));
     }
 
     private void Fill()
